@@ -80,6 +80,7 @@ namespace SydaLor
             bool testGlass = HasArg(e.Args, "--test-glass");
             bool testHide = HasArg(e.Args, "--test-hide");
             bool testReveal = HasArg(e.Args, "--test-reveal");
+            bool probeLoginAcct = HasArg(e.Args, "--probe-login-acct");
             //   --shot              自检时是否截图。
             bool shot = HasArg(e.Args, "--shot");
             bool anySelfTest = selfTest || selfTestSettings || selfTestQr || selfTestInput
@@ -87,7 +88,7 @@ namespace SydaLor
                                || strikeShot
                                || probeScreen || testScreen || probeClick || testGuard || testBrand
                                || probeWindows || probeLook || testGlass
-                               || testHide || testReveal;
+                               || testHide || testReveal || probeLoginAcct;
             SelfTest.Active = anySelfTest;
 
             if (autoStartLaunch) Log.Info("启动来源：开机自启");
@@ -151,13 +152,14 @@ namespace SydaLor
                     _main.HideCard();
                 }
 
+                // Self-test runs do not listen, so a second launch or --quit reaches the real one.
                 // 后续启动 → 命名管道有人接 → 把设置窗口带到前台
-                SingleInstance.BeginListen(() =>
+                if (!anySelfTest) SingleInstance.BeginListen(() =>
                 {
                     Dispatcher.BeginInvoke(new Action(() => _tray.OpenSettings()));
                 });
                 // 收到 --quit → 把自己优雅地收掉
-                SingleInstance.BeginQuitListen(() =>
+                if (!anySelfTest) SingleInstance.BeginQuitListen(() =>
                 {
                     Dispatcher.BeginInvoke(new Action(() =>
                     {
@@ -303,6 +305,12 @@ namespace SydaLor
             if (testReveal)
             {
                 SelfTest.RunTestReveal(_main);
+                return;
+            }
+
+            if (probeLoginAcct)
+            {
+                SelfTest.RunProbeLoginAcct(this, _tray, _main, shot);
                 return;
             }
         }

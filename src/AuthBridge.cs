@@ -95,8 +95,8 @@ namespace SydaLor
         /// from the persisted one it overwrites it and reports 'bridged'. After copying, the
         /// persisted length equals the session length, so both fields carry s.length. 'same' means
         /// the two are equal, 'logged' means only the persisted token exists, and 'anonymous' means
-        /// neither does. PersistLenOf reads the third field. The error form has a fourth field
-        /// holding the message.
+        /// neither does. PersistLenOf reads the third field. The error form reports both lengths
+        /// as -1 (read failed) and has a fourth field holding the message.
         /// </summary>
         public static string BridgeScript()
         {
@@ -107,7 +107,7 @@ namespace SydaLor
                  + "return 'same|'+s.length+'|'+l.length;}"
                  + "if(l){return 'logged|0|'+l.length;}"
                  + "return 'anonymous|0|0';}"
-                 + "catch(e){return 'err|0|0|'+e.message;}})()";
+                 + "catch(e){return 'err|-1|-1|'+e.message;}})()";
         }
 
         /// <summary>
@@ -579,7 +579,7 @@ namespace SydaLor
                  + "  if(window.__zp_viewIsWeek()){"
                  + "    var wg=document.getElementById(WG);"
                  + "    var ready=(window.__zp_metaStatus()==='ready');"
-                 + "    var grid=document.querySelector('.week-grid');"
+                 + "    var grid=document.querySelector('.week-grid:not(.__zp_parked)');"
                  + "    if(grid&&(!wg||(ready&&wg.getAttribute('data-zp-meta')!=='1'))){"
                  + "      var now=Date.now();var last=window.__zp_wgLast||0;"
                  + "      if(now-last>3000){window.__zp_wgLast=now;window.__zp_weekBuild();}"
@@ -683,11 +683,11 @@ namespace SydaLor
                  + "window.__zp_buildWeek=function(){try{"
                  + "var m=window.__zp_meta;var metaOk=!!(m&&m.ready);"
                  + "var old=document.getElementById(WG);"
+                 + "var grid=document.querySelector('.week-grid:not(.__zp_parked)');"
+                 + "if(!grid){return 'no-grid';}"
                  + "if(old){"
                  + "  if(old.getAttribute('data-zp-meta')==='1'||!metaOk){return 'already';}"
                  + "  old.parentNode.removeChild(old);}"
-                 + "var grid=document.querySelector('.week-grid');"
-                 + "if(!grid){return 'no-grid';}"
                  + "function esc(s){var d=document.createElement('div');d.textContent=(s==null?'':s);return d.innerHTML;}"
                  + "function txt(e){return e?(e.textContent||'').trim():'';}"
                  + "function mins(t){var x=/(\\d{1,2}):(\\d{2})/.exec(t||'');return x?((+x[1])*60+(+x[2])):-1;}"
@@ -828,7 +828,7 @@ namespace SydaLor
                  + "var dc=document.querySelectorAll('.day-card').length;"
                  + "var ls=document.querySelectorAll('.lesson-row').length;"
                  + "var wg=document.getElementById('" + WeekGridId + "');"
-                 + "var rows=wg?wg.querySelectorAll('.__zp_wg_row').length:0;"
+                 + "var rows=wg?wg.querySelectorAll('.__zp_wg_row,.__zp_wg_time').length:0;"
                  + "var axis=wg?wg.querySelectorAll('.__zp_wg_time').length:0;"
                  + "var colsx=wg?wg.querySelectorAll('.__zp_wg_col').length:0;"
                  + "var items=wg?wg.querySelectorAll('.__zp_wg_cell,.__zp_wg_out').length:0;"
@@ -935,7 +935,7 @@ namespace SydaLor
         {
             return "(function(){try{var wg=document.getElementById('" + WeekGridId + "');"
                  + "if(!wg){return 'wg=0';}"
-                 + "var rows=wg.querySelectorAll('.__zp_wg_row').length;"
+                 + "var rows=wg.querySelectorAll('.__zp_wg_row,.__zp_wg_time').length;"
                  + "var cells=wg.querySelectorAll('.__zp_wg_cell').length;"
                  + "var c0=wg.querySelector('.__zp_wg_cell');"
                  + "var first=c0?(c0.textContent||'').trim():'';"

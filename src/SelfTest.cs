@@ -75,7 +75,7 @@ namespace SydaLor
                     sb.AppendLine("物理矩形      : (" + wr.Left + "," + wr.Top + ") - (" + wr.Right + "," + wr.Bottom + ") 尺寸 " + (wr.Right - wr.Left) + "x" + (wr.Bottom - wr.Top));
                     sb.AppendLine("IsWindowVisible: " + NativeMethods.IsWindowVisible(wh));
                     var parent = NativeMethods.GetAncestor(wh, 1);
-                    sb.AppendLine("GA_PARENT     : 0x" + parent.ToInt64().ToString("X") + (parent == IntPtr.Zero ? "  （独立顶层窗口 ✓）" : "  ✗ 不应为子窗口"));
+                    sb.AppendLine("GA_PARENT     : 0x" + parent.ToInt64().ToString("X") + (parent == NativeMethods.GetDesktopWindow() ? "  （独立顶层窗口 ✓）" : "  ✗ 不应为子窗口"));
                     sb.AppendLine("UserData 共用 : " + AppPaths.UserDataDir);
                 }
                 sb.AppendLine("结论          : " + (win != null ? "PASS 设置小窗已打开且为独立可交互窗口" : "FAIL"));
@@ -384,7 +384,7 @@ namespace SydaLor
                 sb.AppendLine();
                 sb.AppendLine("---- 登录态桥接 ----");
                 sb.AppendLine("桥接脚本返回    : " + bridgeState);
-                sb.AppendLine("当前动作        : " + bridgeAction + "   （none=未登录 / bridged=本次已把 token 写入 localStorage.lp_widget_token）");
+                sb.AppendLine("当前动作        : " + bridgeAction + "   （anonymous=未登录 / bridged=本次已把 token 写入 localStorage.lp_widget_token）");
                 sb.AppendLine();
                 // 专项取证：账号密码登录表单的全部可见文案
                 sb.AppendLine("---- 账号登录文案统一（第三次反馈）----");
@@ -2945,14 +2945,13 @@ namespace SydaLor
             }
             finally
             {
-                try { Application.Current.Shutdown(0); } catch { }
+                try { Application.Current.Shutdown(fail > 0 ? 1 : 0); } catch { }
                 if (!string.IsNullOrEmpty(path))
                 {
                     var t = new Thread(() =>
                     {
                         Thread.Sleep(1200);
-                        // A non-zero exit code is seen only if the process is still alive when
-                        // this thread fires. Shutdown(0) above asks for code 0.
+                        // Fallback if Shutdown has not ended the process; same exit code as above.
                         Environment.Exit(fail > 0 ? 1 : 0);
                     }) { IsBackground = true };
                     t.Start();

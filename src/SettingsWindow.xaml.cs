@@ -23,6 +23,7 @@ namespace SydaLor
         private CoreWebView2 _core;
         private DispatcherTimer _bridgeTimer;
         private DispatcherTimer _applyTimer;
+        private Action<string> _onCardViewChanged;
 
         public event Action AuthChanged;
 
@@ -56,7 +57,7 @@ namespace SydaLor
             RbStandard.Checked += (s, e) => OnLookChanged();
             RbGlass.Checked += (s, e) => OnLookChanged();
 
-            NotifyCardViewChanged += v =>
+            _onCardViewChanged = v =>
             {
                 try
                 {
@@ -73,6 +74,7 @@ namespace SydaLor
                 }
                 finally { _loading = false; }
             };
+            NotifyCardViewChanged += _onCardViewChanged;
 
             BtnApplyPos.Click += (s, e) => ApplyPositionFromBoxes();
             BtnBottomRight.Click += (s, e) => MoveToBottomRight();
@@ -90,8 +92,8 @@ namespace SydaLor
 
         /// <summary>
         /// Static, so the card can raise a view change through RaiseCardViewChanged without holding
-        /// a reference to this window. A subscription added in the constructor stays on this static
-        /// delegate after the window closes.
+        /// a reference to this window. The subscription added in the constructor is removed again
+        /// in OnClosed.
         /// </summary>
         private static Action<string> _viewChanged;
 
@@ -488,6 +490,7 @@ namespace SydaLor
         {
             try
             {
+                NotifyCardViewChanged -= _onCardViewChanged;
                 // Stopping the timers keeps their ticks from reaching a closed window or a
                 // released WebView.
                 if (_bridgeTimer != null) { _bridgeTimer.Stop(); _bridgeTimer = null; }

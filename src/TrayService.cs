@@ -246,9 +246,10 @@ namespace SydaLor
                         catch (Exception ex) { Log.Error("重载卡片失败", ex); }
                     };
                     _settings.LoginSucceeded += delegate() { DismissSettingsForLogin(); };
-                    // Any close nulls the field, so the next OpenSettings always builds a fresh
-                    // window.
-                    _settings.Closed += delegate(object s, EventArgs e) { _settings = null; };
+                    // A close clears the field only while it still holds the window that closed,
+                    // so an old window closing late cannot forget a newer one.
+                    var created = _settings;
+                    _settings.Closed += delegate(object s, EventArgs e) { if (_settings == created) _settings = null; };
                 }
 
                 if (suppressAutoQr) _settings.SuppressAutoQr = true;

@@ -164,13 +164,13 @@ namespace SydaLor
             // Two variants of 0x052C are sent, each with a 1 second timeout. The 120 ms pauses
             // give Explorer time to create its windows before the next step enumerates them.
             var r1 = NativeMethods.SendMessageTimeout(progman, NativeMethods.WM_USER_SPAWN_WORKERW, new IntPtr(0xD), new IntPtr(0x1), 0, 1000, out sink);
+            var err1 = Marshal.GetLastWin32Error();
             Thread.Sleep(120);
             var r2 = NativeMethods.SendMessageTimeout(progman, NativeMethods.WM_USER_SPAWN_WORKERW, IntPtr.Zero, IntPtr.Zero, 0, 1000, out sink);
             Thread.Sleep(120);
 
-            // GetLastWin32Error is read twice after the second send, so both "err" values reflect
-            // the last call only.
-            Log.Info($"0x052C 返回：A=0x{r1.ToInt64():X}(err {Marshal.GetLastWin32Error()})  B=0x{r2.ToInt64():X}(err {Marshal.GetLastWin32Error()})");
+            // Each "err" value is the error of its own send: A's is read right after the first call.
+            Log.Info($"0x052C 返回：A=0x{r1.ToInt64():X}(err {err1})  B=0x{r2.ToInt64():X}(err {Marshal.GetLastWin32Error()})");
         }
 
         // ------------------------------------------------------------------
@@ -253,7 +253,6 @@ namespace SydaLor
                     plans.Add(new Plan
                     {
                         Target = next,
-                        DefView = NativeMethods.FindWindowEx(defViewHolder, IntPtr.Zero, "SHELLDLL_DefView", null),
                         NeedLayered = true,
                         Note = "23H2- DefView 持有者的后继全屏 WorkerW"
                     });
