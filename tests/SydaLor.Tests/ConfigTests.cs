@@ -2,6 +2,10 @@ using System;
 using System.IO;
 using Xunit;
 
+// Mono 6.8 crashed (SIGSEGV) now and then while test classes were started side by side, so the
+// assembly runs its tests one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SydaLor.Tests
 {
     /// <summary>Config.Current, config.json and the Run value are shared, so these tests never run in parallel.</summary>
