@@ -186,8 +186,11 @@ namespace SydaLor
 
         private void SetHeightDip(double h)
         {
-            if (Math.Abs(Height - h) >= 0.5) Height = h;
+            bool changed = Math.Abs(Height - h) >= 0.5;
+            if (changed) Height = h;
             PlaceCard();
+            // The skin is stretched over the viewport: a new size needs a new capture.
+            if (changed) ScheduleApplySkin();
         }
 
         /// <summary>A card hidden for login (or by the user) stays hidden whatever moved it.</summary>
@@ -294,6 +297,7 @@ namespace SydaLor
                 _anonymous = true;
                 _authReported = true;
                 Log.Info("卡片鉴权：未登录（token 长度 " + tokenLen + " 登录表单=" + pane + "）");
+                if (Config.Current.LastLoggedIn) { Config.Current.LastLoggedIn = false; Config.Save(); }
                 LoginRequired?.Invoke();
             }
             else if (logged && _anonymous)
@@ -334,8 +338,8 @@ namespace SydaLor
             {
                 var url = Config.Current.Url;
                 Log.Info("卡片重新加载 " + url);
+                // Before the core exists, OnLoaded navigates to Config.Url with the shared environment.
                 if (_core != null) _core.Navigate(url);
-                else Web.Source = new Uri(url);
             }
             catch (Exception ex) { Log.Error("卡片重新加载失败", ex); }
         }
@@ -536,6 +540,9 @@ namespace SydaLor
                 // A skin capture hides the card for a moment; the probe waits for it.
                 for (int i = 0; i < 20 && _skinBusy; i++) await Task.Delay(200);
                 if (!IsCardVisible) return;   // 下次显示时再测
+                // A card covered by another application's window would measure ~0 %: judge only a card that can be seen.
+                string guard = TryGetCardCenterScreen(out int cx, out int cy) ? RelayGuardAt(cx, cy) : "desktop";
+                if (guard != "desktop") { Log.Info("渲染探针：卡片被别的应用遮挡（" + guard + "），下次显示时再测"); return; }
                 RenderDiffPercent = RenderProbe.Measure(_hwnd, out bool ok);
                 IsRenderOk = ok;
                 IsRenderVerified = true;
