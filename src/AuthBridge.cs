@@ -675,7 +675,8 @@ namespace SydaLor
             // '09:05-09:45' gives 545 and text without a time gives -1. Both sorts put -1 entries
             // after all timed ones. Fewer than two day cards returns 'no-days', and no chips at
             // all returns 'no-courses'; in both cases the page grid stays in place. Chips without
-            // a name are dropped, while chips without a time are kept with t=''.
+            // a name are dropped, while chips without a time are kept with t=''. A build hides the
+            // page grid instead of replacing it, so a later build once meta is ready reads it again.
             var css = WeekGridCss();
             return "(function(){try{"
                  + "var WG='" + WeekGridId + "';"
@@ -777,7 +778,7 @@ namespace SydaLor
                  + "    q=r;}"
                  + "  bd.appendChild(col);}"
                  + "wrap.appendChild(bd);"
-                 + "grid.parentNode.replaceChild(wrap,grid);"
+                 + "grid.parentNode.insertBefore(wrap,grid);grid.style.setProperty('display','none','important');"
                  + "wrap.setAttribute('data-zp-meta',metaOk?'1':'0');"
                  // 当前时间高亮 + 下一节提示（按本地当前时刻与今天星期几判定）
                  + "window.__zp_wg_mark=function(){try{"
@@ -843,7 +844,7 @@ namespace SydaLor
             // text, and a failed fetch stores 'ERR:'+message, which DataReadScript counts as
             // arrived.
             return "(function(){try{"
-                 + "if(window.__zp_api&&window.__zp_api.t==='pending'){return 'waiting';}"
+                 + "if(window.__zp_api&&window.__zp_api.t==='pending'&&(!window.__zp_api.courses||!window.__zp_api.attendees)){return 'waiting';}"
                  + "var tk=sessionStorage.getItem('lp_token')||localStorage.getItem('lp_widget_token')||'';"
                  + "if(!tk){return 'no-token';}"
                  + "var api='https://api.widget.example/api';"
@@ -946,8 +947,8 @@ namespace SydaLor
 
         public static string WeekGridFixtureCleanupScript()
         {
-            // Removes the fixture and any rebuilt grid. A page grid replaced by a build is not put
-            // back.
+            // Removes the fixture and any rebuilt grid. A page grid hidden by a build stays hidden
+            // until the next build.
             return "(function(){try{var f=document.getElementById('" + WeekFixtureId + "');"
                  + "if(f)f.parentNode.removeChild(f);"
                  + "var w=document.getElementById('" + WeekGridId + "');"
@@ -958,9 +959,9 @@ namespace SydaLor
         // 确定性夹具2：把原周视图 grid 标记为 parked，并在屏外构建三天的测试周视图
         public static string WeekFixture2Script()
         {
-            // Page grids are saved and marked only on the first call, so repeats do not append the
-            // class twice. 'fixture2-rebuilt' means the host survived but its grid was consumed,
-            // for example when a build replaced it.
+            // Page grids are saved and marked only on the first call since the last cleanup, so
+            // repeats do not append the class twice. 'fixture2-rebuilt' means the host survived but
+            // its grid was removed; a build only hides it.
             return "(function(){try{"
                  + "if(!window.__zp_savedGrids){"
                  + "  window.__zp_savedGrids=[];"
@@ -1143,7 +1144,7 @@ namespace SydaLor
                  + "for(var i=0;i<gs.length;i++){try{"
                  + "  gs[i].className=gs[i].className.replace(/\\s*__zp_parked/g,'');"
                  + "}catch(e){}}"
-                 + "window.__zp_savedGrids=[];"
+                 + "window.__zp_savedGrids=null;"
                  + "window.__zp_meta=window.__zp_metaSaved||null;"
                  + "window.__zp_metaSaved=null;"
                  + "return 'cleaned';}catch(e){return 'err|'+e.message;}})()";
@@ -1768,7 +1769,7 @@ namespace SydaLor
             {
                 raw = raw.Substring(1, raw.Length - 2);
             }
-            return raw.Replace("\\\"", "\"").Replace("\\/", "/").Replace("\\n", "\n").Replace("\\\\", "\\");
+            return System.Text.RegularExpressions.Regex.Unescape(raw);
         }
 
         /// <summary>

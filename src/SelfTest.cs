@@ -101,6 +101,7 @@ namespace SydaLor
             catch (Exception ex)
             {
                 Log.Error("SELFTEST-SETTINGS 异常", ex);
+                if (reportPath == "") reportPath = Path.Combine(AppPaths.BaseDir, "logs", "selftest-settings-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".txt");
                 try { File.WriteAllText(reportPath, "SELFTEST-SETTINGS 异常：" + ex, System.Text.Encoding.UTF8); } catch { }
             }
             finally
@@ -228,6 +229,7 @@ namespace SydaLor
             catch (Exception ex)
             {
                 Log.Error("SELFTEST 异常", ex);
+                if (reportPath == "") reportPath = Path.Combine(AppPaths.BaseDir, "logs", "selftest-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".txt");
                 try { File.WriteAllText(reportPath, "SELFTEST 异常：" + ex, System.Text.Encoding.UTF8); } catch { }
             }
             finally
@@ -413,6 +415,7 @@ namespace SydaLor
             catch (Exception ex)
             {
                 Log.Error("SELFTEST-QR 异常", ex);
+                if (reportPath == "") reportPath = Path.Combine(AppPaths.BaseDir, "logs", "selftest-qr-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".txt");
                 try { File.WriteAllText(reportPath, "SELFTEST-QR 异常：" + ex, System.Text.Encoding.UTF8); } catch { }
             }
             finally
@@ -506,6 +509,7 @@ namespace SydaLor
             catch (Exception ex)
             {
                 Log.Error("PROBE-LOGIN-ACCT 异常", ex);
+                if (reportPath == "") reportPath = Path.Combine(AppPaths.BaseDir, "logs", "probe-login-acct-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".txt");
                 try { File.WriteAllText(reportPath, "PROBE-LOGIN-ACCT 异常：" + ex, System.Text.Encoding.UTF8); } catch { }
             }
             finally
@@ -765,6 +769,7 @@ namespace SydaLor
             catch (Exception ex)
             {
                 Log.Error("SELFTEST-INPUT 异常", ex);
+                if (reportPath == "") reportPath = Path.Combine(AppPaths.BaseDir, "logs", "selftest-input-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".txt");
                 try { File.WriteAllText(reportPath, "SELFTEST-INPUT 异常：" + ex, System.Text.Encoding.UTF8); } catch { }
             }
             finally
@@ -879,6 +884,7 @@ namespace SydaLor
                 bool wgOn = view.IndexOf("wg=1") >= 0;
                 // ---- ④ 时间段 / 课程居中 与 ⑤ 今日高亮（均依赖已生成的 __zp_wg 网格）----
                 bool centerOk = false;
+                bool withData = false;
                 bool vbarStdOk = false, vbarGlassOk = false;
                 bool weekOk;
                 if (wgOn)
@@ -898,7 +904,7 @@ namespace SydaLor
                                && w.IndexOf("timeLines=2") >= 0;
                     // withData is false when the probe reports "no-grid" or "no-node". Then the
                     // highlight counts are not backed by real cells.
-                    bool withData = w.IndexOf("no-grid") < 0 && w.IndexOf("no-node") < 0;
+                    withData = w.IndexOf("no-grid") < 0 && w.IndexOf("no-node") < 0;
                     sb.AppendLine("---- ④ 时间段 / 课程居中 ----");
                     sb.AppendLine("计算样式        : " + w);
                     sb.AppendLine("时间段居中      : " + ((w.IndexOf("timeDir=column") >= 0 && w.IndexOf("timeAlign=center/center") >= 0)
@@ -1180,7 +1186,7 @@ namespace SydaLor
                 sb.AppendLine("刷新按钮已去掉     : " + (refreshHidden ? "PASS（手动刷新 → 托盘菜单）" : "FAIL"));
                 sb.AppendLine("本周周视图         : " + (weekOk ? "PASS" : (logged ? "FAIL" : "SKIP(未登录)")));
                 sb.AppendLine("时间段/课程居中     : " + (wgOn ? (centerOk ? "PASS" : "FAIL") : "SKIP(未登录)"));
-                sb.AppendLine("按时间段高亮       : " + (wgOn ? "PASS（now/next/done 已计算，60s 刷新）" : "SKIP(未登录)"));
+                sb.AppendLine("按时间段高亮       : " + (wgOn ? (withData ? "PASS（now/next/done 已计算，60s 刷新）" : "FAIL") : "SKIP(未登录)"));
                 sb.AppendLine("高度贴合内容       : " + (colOk ? "PASS" : "FAIL"));
                 sb.AppendLine("外观可设置         : " + (lookOk ? "PASS" : "FAIL") + "（宽度/透明度作用于卡片底/玻璃样式）");
                 sb.AppendLine("切换条随样式变化   : " + ((vbarStdOk && vbarGlassOk) ? "PASS" : "FAIL") + "（简约白=实白胶囊 / 玻璃=半透明磨砂）");
@@ -1241,6 +1247,7 @@ namespace SydaLor
             catch (Exception ex)
             {
                 Log.Error("SELFTEST-LOOK 异常", ex);
+                if (reportPath == "") reportPath = Path.Combine(AppPaths.BaseDir, "logs", "selftest-look-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".txt");
                 try { File.WriteAllText(reportPath, "SELFTEST-LOOK 异常：" + ex, System.Text.Encoding.UTF8); } catch { }
             }
             finally
@@ -1475,6 +1482,7 @@ namespace SydaLor
             catch (Exception ex)
             {
                 Log.Error("TEST-GUARD 异常", ex);
+                if (reportPath == "") reportPath = Path.Combine(AppPaths.BaseDir, "logs", "test-guard-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".txt");
                 try { File.WriteAllText(reportPath, "TEST-GUARD 异常：" + ex, System.Text.Encoding.UTF8); } catch { }
                 // Any exception makes the exit code at least 1, even if it came after some cases
                 // had passed.
@@ -1642,6 +1650,7 @@ namespace SydaLor
             catch (Exception ex)
             {
                 Log.Error("PROBE-CLICK 异常", ex);
+                if (reportPath == "") reportPath = Path.Combine(AppPaths.BaseDir, "logs", "probe-click-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".txt");
                 try { File.WriteAllText(reportPath, "PROBE-CLICK 异常：" + ex, System.Text.Encoding.UTF8); } catch { }
             }
             finally
@@ -1728,6 +1737,7 @@ namespace SydaLor
                 // never zero after an exception.
                 fails++;
                 Log.Error("TEST-HIDE 异常", ex);
+                if (reportPath == "") reportPath = Path.Combine(AppPaths.BaseDir, "logs", "test-hide-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".txt");
                 try { File.WriteAllText(reportPath, "TEST-HIDE 异常：" + ex, System.Text.Encoding.UTF8); } catch { }
             }
             finally
@@ -2015,6 +2025,7 @@ namespace SydaLor
             catch (Exception ex)
             {
                 Log.Error("PROBE-LOOK 异常", ex);
+                if (reportPath == "") reportPath = Path.Combine(AppPaths.BaseDir, "logs", "probe-look-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".txt");
                 try { File.WriteAllText(reportPath, "PROBE-LOOK 异常：" + ex, System.Text.Encoding.UTF8); } catch { }
             }
             finally
@@ -2103,6 +2114,7 @@ namespace SydaLor
             catch (Exception ex)
             {
                 Log.Error("TEST-GLASS 异常", ex);
+                if (reportPath == "") reportPath = Path.Combine(AppPaths.BaseDir, "logs", "test-glass-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".txt");
                 try { File.WriteAllText(reportPath, "TEST-GLASS 异常：" + ex, System.Text.Encoding.UTF8); } catch { }
             }
             finally
@@ -2199,6 +2211,7 @@ namespace SydaLor
             catch (Exception ex)
             {
                 Log.Error("PROBE-WINDOWS 异常", ex);
+                if (reportPath == "") reportPath = Path.Combine(AppPaths.BaseDir, "logs", "probe-windows-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".txt");
                 try { File.WriteAllText(reportPath, "PROBE-WINDOWS 异常：" + ex, System.Text.Encoding.UTF8); } catch { }
             }
             finally
@@ -2235,6 +2248,7 @@ namespace SydaLor
             catch (Exception ex)
             {
                 Log.Error("PROBE-SCREEN 异常", ex);
+                if (reportPath == "") reportPath = Path.Combine(AppPaths.BaseDir, "logs", "probe-screen-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".txt");
                 try { File.WriteAllText(reportPath, "PROBE-SCREEN 异常：" + ex, System.Text.Encoding.UTF8); } catch { }
             }
             finally

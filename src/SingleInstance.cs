@@ -44,8 +44,9 @@ namespace SydaLor
                 // 互斥体被占用 —— 区分「真有一个活实例」与「上一个进程崩了、互斥体句柄残留」。
                 // 关键判据：能否 OpenExisting 已存在的信号句柄。
                 //   · 能打开 → 真有一个在跑的实例（持有信号句柄的就是它）。
-                //   · 打不开 → 互斥体只是孤悬的残留（占位实例已死），当前进程接管。
-                if (CanSignalExisting())
+                //   · 打不开但互斥体仍被占有 → 已有实例刚建互斥体、还没建信号句柄，同样算在跑。
+                //   · 打不开且能取得互斥体 → 互斥体只是孤悬的残留（占位实例已死），当前进程接管。
+                if (CanSignalExisting() || !TryTakeMutex())
                 {
                     IsFirstInstance = false;
                     return AcquireResult.BlockedByExisting;
@@ -193,6 +194,16 @@ namespace SydaLor
                 Log.Error("创建单实例信号句柄失败", ex);
                 _signal = null;
             }
+        }
+
+        /// <summary>
+        /// An owner that is still starting holds the mutex, so the zero wait fails; an owner that
+        /// died leaves it abandoned, and this process takes it.
+        /// </summary>
+        private static bool TryTakeMutex()
+        {
+            try { return _mutex.WaitOne(0); }
+            catch (AbandonedMutexException) { return true; }
         }
 
         /// <summary>探测一个已存在的命名信号句柄是否还在——判定已有实例是否仍在运行。</summary>

@@ -425,6 +425,11 @@ namespace SydaLor
                     _menu.Dispose();
                     _menu = null;
                 }
+                if (_msgWin != null)
+                {
+                    _msgWin.DestroyHandle();
+                    _msgWin = null;
+                }
             }
             catch { }
         }
